@@ -13,13 +13,19 @@ namespace CmUninsApoDrv.Tests
     {
         readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
+        public UninstallRunTests()
+        {
+            Directory.CreateDirectory(Services);
+        }
+
         public void Dispose()
         {
             Directory.Delete(root, true);
         }
 
         string App => Path.Combine(root, "app");
-        string AudiosrvFile => Path.Combine(root, "services", "Audiosrv");
+        string Services => Path.Combine(root, "services");
+        string AudiosrvFile => Path.Combine(Services, "Audiosrv");
 
         void Folder(string sub, string inf = null)
         {
@@ -41,7 +47,6 @@ namespace CmUninsApoDrv.Tests
 
         string Run()
         {
-            Directory.CreateDirectory(Path.Combine(root, "services"));
             Directory.CreateDirectory(App);
             string exe = Path.Combine(App, "CmUninsApoDrv.exe");
             File.Copy(typeof(Helper.Tools).Assembly.Location, exe);
@@ -60,7 +65,7 @@ namespace CmUninsApoDrv.Tests
             start.EnvironmentVariables["PATH"] = Path.Combine(repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["MONO_TRACE_LISTENER"] = "Console.Out";
-            start.EnvironmentVariables["SERVICES_DIR"] = Path.Combine(root, "services");
+            start.EnvironmentVariables["SERVICES_DIR"] = Services;
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
             using (var process = Process.Start(start))
             {
@@ -97,7 +102,7 @@ namespace CmUninsApoDrv.Tests
         [Fact]
         public void MissingPiecesAreLoggedAndTheRunGoesOn()
         {
-            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "services")).FullName, "Audiosrv"), "Stopped\n");
+            File.WriteAllText(AudiosrvFile, "Stopped\n");
             Folder(@"APO/02_APO");
             Folder(@"Driver/WIN11", "win11.inf");
             Folder(@"Driver/WIN10", "win10.inf");
