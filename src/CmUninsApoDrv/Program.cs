@@ -59,8 +59,8 @@ namespace CmUninsApoDrv
         }
 
         /// <summary>
-        /// A missing folder, an unreadable folder or no .inf file only logs a message and returns,
-        /// so the remaining components are still processed.
+        /// A missing folder, an unreadable folder, no .inf file or no installed package of it only
+        /// logs a message and returns, so the remaining components are still processed.
         /// </summary>
         static void UninstallComponet(string uninsName, string subFolfer)
         {
@@ -92,9 +92,16 @@ namespace CmUninsApoDrv
                 return;
             }
 
-            // Only the first .inf found is passed to pnputil; any further .inf files under the
-            // folder are not uninstalled.
-            string arguments = $"/delete-driver \"{files[0]}\" /uninstall";
+            // pnputil deletes a package by its published name (oem#.inf) in the driver store, so
+            // only the package installed from the first .inf found is uninstalled; any further .inf
+            // files under the folder are not.
+            string publishedName = GetPublishedName(files[0]);
+            if (publishedName == null)
+            {
+                DebugMessageWriteLine($"{uninsName} Driver Package Not Installed: {files[0]}");
+                return;
+            }
+            string arguments = $"/delete-driver \"{publishedName}\" /uninstall";
             DebugMessageWriteLine($"Arguments for pnputil.exe: {arguments}");
             var output = GetOutputFromPnputil(arguments);
             DebugMessageWriteLine($"Output: ");
@@ -105,7 +112,35 @@ namespace CmUninsApoDrv
                 Console.WriteLine(line);
                 DebugMessageWriteLine($"{line}");
             }
+            output.Close();
             DebugMessageWriteLine($"{uninsName} uninstallation is complete.");
+        }
+
+        /// <summary>
+        /// Returns the published name that pnputil lists for the first driver package whose
+        /// original name is that of the given .inf, or null when none is installed.
+        /// </summary>
+        static string GetPublishedName(string inf)
+        {
+            var output = GetOutputFromPnputil("/enum-drivers");
+            string line = "";
+            string publishedName = null;
+            string found = null;
+            while ((line = output.ReadLine()) != null)
+            {
+                string value = line.Substring(line.IndexOf(':') + 1).Trim();
+                if (line.StartsWith("Published Name:"))
+                {
+                    publishedName = value;
+                }
+                else if (line.StartsWith("Original Name:") && found == null
+                    && string.Equals(value, Path.GetFileName(inf), StringComparison.OrdinalIgnoreCase))
+                {
+                    found = publishedName;
+                }
+            }
+            output.Close();
+            return found;
         }
 
         /// <summary>

@@ -39,6 +39,7 @@ namespace Helper
             if (m != null)
             {
                 Object v = m.GetValue(lpValueName);
+                m.Close();
                 if (v == null)
                 {
                     // -1 means the key or value is absent; a stored -1 cannot be told apart from
@@ -74,6 +75,7 @@ namespace Helper
                     return -1;
                 }
             }
+            m.Close();
             return 0;
         }
 
@@ -87,6 +89,7 @@ namespace Helper
             if (m != null)
             {
                 Object v = m.GetValue(lpValueName);
+                m.Close();
                 if (v == null)
                 {
                     return "";

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace CmUninsApoDrv.Tests
@@ -16,6 +17,7 @@ namespace CmUninsApoDrv.Tests
         public UninstallRunTests()
         {
             Directory.CreateDirectory(Services);
+            Directory.CreateDirectory(DriverStore);
         }
 
         public void Dispose()
@@ -26,6 +28,7 @@ namespace CmUninsApoDrv.Tests
         string App => Path.Combine(root, "app");
         string Services => Path.Combine(root, "services");
         string AudiosrvFile => Path.Combine(Services, "Audiosrv");
+        string DriverStore => Path.Combine(root, "driverstore");
 
         void Folder(string sub, string inf = null)
         {
@@ -35,6 +38,11 @@ namespace CmUninsApoDrv.Tests
             {
                 File.WriteAllText(Path.Combine(folder, inf), "");
             }
+        }
+
+        void Installed(string publishedName, string inf)
+        {
+            File.WriteAllText(Path.Combine(DriverStore, publishedName), inf);
         }
 
         void BuildNumber(string build)
@@ -66,6 +74,7 @@ namespace CmUninsApoDrv.Tests
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["MONO_TRACE_LISTENER"] = "Console.Out";
             start.EnvironmentVariables["SERVICES_DIR"] = Services;
+            start.EnvironmentVariables["DRIVER_STORE"] = DriverStore;
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
             using (var process = Process.Start(start))
             {
@@ -84,14 +93,19 @@ namespace CmUninsApoDrv.Tests
             Folder(@"APO/01_EXTENSION", "extension.inf");
             Folder(@"Driver/WIN11", "win11.inf");
             Folder(@"Driver/WIN10", "win10.inf");
+            Installed("oem3.inf", "other.inf");
+            Installed("oem5.inf", "APO.inf");
+            Installed("oem7.inf", "extension.inf");
+            Installed("oem8.inf", "win10.inf");
+            Installed("oem9.inf", "win11.inf");
 
             string output = Run();
 
             Assert.Contains("Stopping the Audiosrv service...", output);
-            Assert.Contains("\nDeleting driver package: apo.inf", output);
-            Assert.Contains("\nDeleting driver package: extension.inf", output);
-            Assert.Contains("\nDeleting driver package: win11.inf", output);
-            Assert.DoesNotContain("win10.inf", output);
+            Assert.Contains("\nDeleting driver package: oem5.inf", output);
+            Assert.Contains("\nDeleting driver package: oem7.inf", output);
+            Assert.Contains("\nDeleting driver package: oem9.inf", output);
+            Assert.Equal(new[] { "oem3.inf", "oem8.inf" }, Directory.GetFiles(DriverStore).Select(Path.GetFileName).OrderBy(f => f));
             Assert.Contains("APO uninstallation is complete.", output);
             Assert.Contains("Extension uninstallation is complete.", output);
             Assert.Contains("Driver uninstallation is complete.", output);
@@ -106,13 +120,14 @@ namespace CmUninsApoDrv.Tests
             Folder(@"APO/02_APO");
             Folder(@"Driver/WIN11", "win11.inf");
             Folder(@"Driver/WIN10", "win10.inf");
+            Installed("oem8.inf", "win10.inf");
 
             string output = Run();
 
             Assert.DoesNotContain("Stopping the Audiosrv service...", output);
             Assert.Contains("No inf file found.", output);
             Assert.Contains("Extension Folder Not Found", output);
-            Assert.Contains("\nDeleting driver package: win10.inf", output);
+            Assert.Contains("\nDeleting driver package: oem8.inf", output);
             Assert.DoesNotContain("win11.inf", output);
             Assert.Contains("Starting the Audiosrv service...", output);
             Assert.Equal("Running", File.ReadAllText(AudiosrvFile).Trim());
