@@ -30,22 +30,22 @@ namespace CmUninsApoDrv
             }
 
             // APO
-            UninstallComponet("APO", @"APO\02_APO");
+            UninstallComponent("APO", @"APO\02_APO");
 
             // Extension
-            UninstallComponet("Extension",@"APO\01_EXTENSION");
+            UninstallComponent("Extension",@"APO\01_EXTENSION");
 
             // The driver folder is chosen by OS build; only one of WIN11 or WIN10 is processed per
             // run.
             if(Helper.Tools.IsWin11OrAbove())
             {
                 // Win11
-                UninstallComponet("Driver", @"Driver\WIN11");
+                UninstallComponent("Driver", @"Driver\WIN11");
             }
             else
             {
                 // Win10
-                UninstallComponet("Driver", @"Driver\WIN10");
+                UninstallComponent("Driver", @"Driver\WIN10");
             }
 
             // Status is cached by ServiceController, so it is refreshed before deciding whether to
@@ -62,11 +62,11 @@ namespace CmUninsApoDrv
         /// A missing folder, an unreadable folder, no .inf file or no installed package of it only
         /// logs a message and returns, so the remaining components are still processed.
         /// </summary>
-        static void UninstallComponet(string uninsName, string subFolfer)
+        static void UninstallComponent(string uninsName, string subFolder)
         {
             // BaseDirectory ends with a separator, so appending the relative subfolder gives a
             // full path beside the executable.
-            string folder = AppDomain.CurrentDomain.BaseDirectory + subFolfer;
+            string folder = AppDomain.CurrentDomain.BaseDirectory + subFolder;
             if (Directory.Exists(folder) == false)
             {
                 DebugMessageWriteLine($"{uninsName} Folder Not Found: {folder}");
