@@ -15,10 +15,10 @@ namespace CmUninsApoDrv
 
         static void Main(string[] args)
         {
-            var service = new ServiceController($"Audiosrv");
+            var service = new ServiceController("Audiosrv");
             if (service.Status != ServiceControllerStatus.Stopped)
             {
-                DebugMessageWriteLine($"Stopping the Audiosrv service...");
+                DebugMessageWriteLine("Stopping the Audiosrv service...");
                 service.Stop();
                 // Polls once a second with no timeout, so a service that never reaches Stopped
                 // keeps the program here indefinitely.
@@ -53,7 +53,7 @@ namespace CmUninsApoDrv
             service.Refresh();
             if (service.Status != ServiceControllerStatus.Running)
             {
-                DebugMessageWriteLine($"Starting the Audiosrv service...");
+                DebugMessageWriteLine("Starting the Audiosrv service...");
                 service.Start();
             }
         }
@@ -104,13 +104,13 @@ namespace CmUninsApoDrv
             string arguments = $"/delete-driver \"{publishedName}\" /uninstall";
             DebugMessageWriteLine($"Arguments for pnputil.exe: {arguments}");
             var output = GetOutputFromPnputil(arguments);
-            DebugMessageWriteLine($"Output: ");
+            DebugMessageWriteLine("Output: ");
             string line = "";
             // Each pnputil output line goes both to the console and to the trace log.
             while ((line = output.ReadLine()) != null)
             {
                 Console.WriteLine(line);
-                DebugMessageWriteLine($"{line}");
+                DebugMessageWriteLine(line);
             }
             output.Close();
             DebugMessageWriteLine($"{uninsName} uninstallation is complete.");

@@ -7,7 +7,7 @@ namespace Helper
     {
         public static bool IsWin11OrAbove()
         {
-            string RegistryPath = $@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+            string RegistryPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion";
 
             var ProductName = Registry.GetValue(RegistryPath, "productName", "").ToString();
             var ReleaseId = Registry.GetValue(RegistryPath, "ReleaseId", "").ToString();
