@@ -35,18 +35,18 @@ namespace Helper
 
         public static int GetRegistryDataInt(string lpSubKey, string lpValueName)
         {
-            RegistryKey m = Registry.CurrentUser.OpenSubKey(lpSubKey);
-            if (m != null)
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(lpSubKey);
+            if (key != null)
             {
-                Object v = m.GetValue(lpValueName);
-                m.Close();
-                if (v == null)
+                Object value = key.GetValue(lpValueName);
+                key.Close();
+                if (value == null)
                 {
                     // -1 means the key or value is absent; a stored -1 cannot be told apart from
                     // that.
                     return -1;
                 }
-                return Convert.ToInt32(v);
+                return Convert.ToInt32(value);
             }
             return -1;
         }
@@ -56,26 +56,26 @@ namespace Helper
         /// </summary>
         public static int SetRegistryDataInt(string lpSubKey, string lpValueName, object data)
         {
-            RegistryKey m = Registry.CurrentUser.OpenSubKey(lpSubKey, true);
-            if (m != null)
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(lpSubKey, true);
+            if (key != null)
             {
-                m.SetValue(lpValueName, data, RegistryValueKind.DWord);
+                key.SetValue(lpValueName, data, RegistryValueKind.DWord);
             }
             else
             {
                 // Creates the key when it cannot be opened for writing, then stores the value as a
                 // DWORD.
-                m = Registry.CurrentUser.CreateSubKey(lpSubKey, true);
-                if (m != null)
+                key = Registry.CurrentUser.CreateSubKey(lpSubKey, true);
+                if (key != null)
                 {
-                    m.SetValue(lpValueName, data, RegistryValueKind.DWord);
+                    key.SetValue(lpValueName, data, RegistryValueKind.DWord);
                 }
                 else
                 {
                     return -1;
                 }
             }
-            m.Close();
+            key.Close();
             return 0;
         }
 
@@ -85,16 +85,16 @@ namespace Helper
         /// </summary>
         public static string GetRegistryDataString(string lpSubKey, string lpValueName)
         {
-            RegistryKey m = Registry.CurrentUser.OpenSubKey(lpSubKey);
-            if (m != null)
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(lpSubKey);
+            if (key != null)
             {
-                Object v = m.GetValue(lpValueName);
-                m.Close();
-                if (v == null)
+                Object value = key.GetValue(lpValueName);
+                key.Close();
+                if (value == null)
                 {
                     return "";
                 }
-                return v.ToString();
+                return value.ToString();
             }
             return "";
         }
