@@ -9,12 +9,7 @@ namespace Helper
         {
             string RegistryPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion";
 
-            var ProductName = Registry.GetValue(RegistryPath, "productName", "").ToString();
-            var ReleaseId = Registry.GetValue(RegistryPath, "ReleaseId", "").ToString();
-            var Version = Environment.OSVersion.Version.ToString();
-            var IsOS64Bit = Environment.Is64BitOperatingSystem;
             var CurrentBuild = Registry.GetValue(RegistryPath, "CurrentBuildNumber", "").ToString();
-            var UBR = Registry.GetValue(RegistryPath, "UBR", "").ToString();
             try
             {
                 // Build 22000 or higher is treated as Windows 11; e.g. "22631" gives true and
